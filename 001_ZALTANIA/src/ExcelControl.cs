@@ -1224,9 +1224,8 @@ namespace ZALTANIA
             strProdInfo = sProdInfo;
             strModelPath = sModelPath;
             strCulture = sCulture;
-            // ToUpper returns a new string and its result is discarded here, so strCulture keeps
-            // the caller's casing; the later comparisons with "KR" are case-sensitive.
-            strCulture.ToUpper();
+            // The later comparisons with "KR" are case-sensitive, so the culture is kept upper-case.
+            strCulture = strCulture.ToUpper();
             m_bClosingControl = false;
 
             if (string.Equals(strProdPath, "") || strProdPath == null)
@@ -1290,11 +1289,11 @@ namespace ZALTANIA
         {
             UnhookKeyboard();
 
-            if (ExcelControl.MyWorkBook != null)
+            if (ExcelControl.MyWorkBook != null && Marshal.IsComObject(ExcelControl.MyWorkBook))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(ExcelControl.MyWorkBook);
             }
-            if (ExcelControl.xl != null)
+            if (ExcelControl.xl != null && Marshal.IsComObject(ExcelControl.xl))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(ExcelControl.xl);
             }
@@ -1671,10 +1670,11 @@ namespace ZALTANIA
                         {
                             int nCount = Win32API.GetMenuItemCount(hSubMenu);
                             // Items are removed by position from the last one downward so that the
-                            // earlier positions stay valid. 0x1000 is MF_REMOVE. The loop runs
-                            // nCount + 1 times, so its final pass uses position -1.
+                            // earlier positions stay valid. 0x1000 is MF_REMOVE and 0x400 is
+                            // MF_BYPOSITION. The loop runs nCount + 1 times, so its first pass uses
+                            // position nCount, past the last item, and removes nothing.
                             for (int i = 0; i < (nCount + 1); i++)
-                                Win32API.RemoveMenu(hSubMenu, nCount - i, 0x1000);
+                                Win32API.RemoveMenu(hSubMenu, nCount - i, 0x1000 | 0x400);
 
                             Win32API.DrawMenuBar((int)ExcelControl.ExcelHwnd);
                         }
@@ -2252,9 +2252,8 @@ namespace ZALTANIA
             if (MyWorkSheet != null)
             {
 
-                // ActiveCell is a single cell, so right equals left and bottom equals top; the
-                // result does not follow a multi-cell selection.
-                Range ActiveRange = ExcelControl.xl.ActiveCell;
+                // The bounds follow the whole selection, not only its active cell.
+                Range ActiveRange = ExcelControl.xl.Selection as Range;
                 left = ActiveRange.Column - 1;
                 top = ActiveRange.Row - 1;
                 right = left + ActiveRange.Columns.Count - 1;

@@ -676,11 +676,15 @@ namespace ZALTANIA
             if (externalWorkBook != null ||
                 externalWorkSheet != null)
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalWorkSheet);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl.Worksheets);
+                if (Marshal.IsComObject(externalWorkSheet))
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalWorkSheet);
+                if (Marshal.IsComObject(externalXl.Worksheets))
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl.Worksheets);
 
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalWorkBook);
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl.Workbooks);
+                if (Marshal.IsComObject(externalWorkBook))
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalWorkBook);
+                if (Marshal.IsComObject(externalXl.Workbooks))
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl.Workbooks);
 
                 externalWorkBook = null;
                 externalWorkSheet = null;
@@ -688,7 +692,8 @@ namespace ZALTANIA
 
             if (externalXl != null)
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl);
+                if (Marshal.IsComObject(externalXl))
+                    System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl);
                 externalXl = null;
             }
 

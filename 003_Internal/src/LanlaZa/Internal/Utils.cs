@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows;
 using Teigha.DatabaseServices;
-using Teigha.Geometry;
-using TD_Gs = Teigha.GraphicsSystem;
 
 namespace LanlaZa.Internal
 {
