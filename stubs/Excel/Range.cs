@@ -258,13 +258,21 @@ namespace Microsoft.Office.Interop.Excel
                 cell.Value = value;
         }
 
+        /// <summary>
+        /// The value as shown, in the cell's number format; a formula that cannot be worked out
+        /// shows #VALUE!.
+        /// </summary>
         public object Text
         {
             get
             {
                 try
                 {
-                    return First.GetFormattedString();
+                    object value = First.Value;
+                    ExcelNumberFormat.NumberFormat format = new ExcelNumberFormat.NumberFormat(First.Style.NumberFormat.Format ?? "");
+                    if (value is string || !format.IsValid)
+                        return First.GetFormattedString();
+                    return format.Format(value, CultureInfo.CurrentCulture);
                 }
                 catch (Exception)
                 {

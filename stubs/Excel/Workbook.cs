@@ -84,10 +84,11 @@ namespace Microsoft.Office.Interop.Excel
                 return;
             if (active != null)
                 active.Sheet.SetTabActive();
-            using (FileStream stream = File.Create(path))
-            {
-                Book.SaveAs(stream);
-            }
+            // ClosedXML reads the stream of its last save again on the next one, so that stream
+            // stays open.
+            MemoryStream stream = new MemoryStream();
+            Book.SaveAs(stream);
+            File.WriteAllBytes(path, stream.ToArray());
             FullName = path;
             Name = Path.GetFileName(path);
             Saved = true;

@@ -250,11 +250,15 @@ namespace Microsoft.Office.Interop.Excel
 
         public object Add(XlListObjectSourceType SourceType, object Source, object LinkSource, XlYesNoGuess XlListObjectHasHeaders, object Destination)
         {
-            XlRange range = (XlRange)Source;
-            IXLTable table = range.Areas[0].Of(Sheet).CreateTable();
-            table.ShowHeaderRow = XlListObjectHasHeaders == XlYesNoGuess.xlYes;
+            XlArea area = ((XlRange)Source).Areas[0];
+            if (XlListObjectHasHeaders != XlYesNoGuess.xlYes)
+            {
+                // Without a header row in the data, a row for one is put in above it.
+                area.Of(Sheet).InsertRowsAbove(1);
+                area = new XlArea(area.R1, area.C1, area.R2 + 1, area.C2);
+            }
             Book.Saved = false;
-            return table;
+            return area.Of(Sheet).CreateTable();
         }
     }
 }
