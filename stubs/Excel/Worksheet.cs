@@ -41,13 +41,14 @@ namespace Microsoft.Office.Interop.Excel
         public ListObjects ListObjects { get { return this; } }
 
         /// <summary>
-        /// The rectangle of the cells that hold a value or a formula; A1 on an empty sheet.
+        /// The rectangle of the cells that hold a value, a formula, a format or a merge; A1 on an empty
+        /// sheet.
         /// </summary>
         public Range UsedRange
         {
             get
             {
-                IXLRange used = Sheet.RangeUsed();
+                IXLRange used = Sheet.RangeUsed(XLCellsUsedOptions.All);
                 return new XlRange(this, new[] { used == null ? new XlArea(1, 1, 1, 1) : new XlArea(used) });
             }
         }
@@ -213,7 +214,7 @@ namespace Microsoft.Office.Interop.Excel
 
         private static string Text(IXLHFItem item)
         {
-            return item.GetText(XLHFOccurrence.AllPages);
+            return item.GetText(XLHFOccurrence.OddPages);
         }
 
         private void SetText(IXLHFItem item, string text)
