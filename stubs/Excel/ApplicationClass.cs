@@ -36,12 +36,15 @@ namespace Microsoft.Office.Interop.Excel
         public event AppEvents_SheetDeactivateEventHandler SheetDeactivate;
         public event AppEvents_SheetCalculateEventHandler SheetCalculate;
         public event AppEvents_AfterCalculateEventHandler AfterCalculate;
+        // Declared and never raised: there is no user, pivot table or sync here.
+#pragma warning disable CS0067
         public event AppEvents_WorkbookSyncEventHandler WorkbookSync;
-        public event AppEvents_WorkbookNewSheetEventHandler WorkbookNewSheet;
         public event AppEvents_SheetPivotTableUpdateEventHandler SheetPivotTableUpdate;
-        public event AppEvents_SheetChangeEventHandler SheetChange;
         public event AppEvents_SheetBeforeDoubleClickEventHandler SheetBeforeDoubleClick;
         public event AppEvents_SheetBeforeRightClickEventHandler SheetBeforeRightClick;
+#pragma warning restore CS0067
+        public event AppEvents_WorkbookNewSheetEventHandler WorkbookNewSheet;
+        public event AppEvents_SheetChangeEventHandler SheetChange;
         public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
 
         private readonly IntPtr hWnd;
