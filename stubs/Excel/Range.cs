@@ -384,13 +384,13 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>
         /// Excel's colours are 0xBBGGRR.
         /// </summary>
-        private static XLColor ToColor(object value)
+        internal static XLColor ToColor(object value)
         {
             int color = Convert.ToInt32(value);
             return XLColor.FromArgb(color & 0xFF, (color >> 8) & 0xFF, (color >> 16) & 0xFF);
         }
 
-        private static int FromColor(XLColor color, int unset)
+        internal static int FromColor(XLColor color, int unset)
         {
             if (color == null || color.ColorType == XLColorType.Theme)
                 return unset;
@@ -753,15 +753,13 @@ namespace Microsoft.Office.Interop.Excel
             {
                 XlBordersIndex side;
                 IXLBorder border = range.EdgeBorders(out side).FirstOrDefault();
-                XLColor color = border == null ? null : SideColor(border, side, null);
-                return color == null || color.ColorType == XLColorType.Theme ? 0 : color.Color.R | (color.Color.G << 8) | (color.Color.B << 16);
+                return XlRange.FromColor(border == null ? null : SideColor(border, side, null), 0);
             }
             set
             {
-                int c = Convert.ToInt32(value);
                 XlBordersIndex side;
                 foreach (IXLBorder border in range.EdgeBorders(out side))
-                    SideColor(border, side, XLColor.FromArgb(c & 0xFF, (c >> 8) & 0xFF, (c >> 16) & 0xFF));
+                    SideColor(border, side, XlRange.ToColor(value));
             }
         }
 
