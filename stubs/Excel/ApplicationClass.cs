@@ -81,7 +81,6 @@ namespace Microsoft.Office.Interop.Excel
         public Workbooks Workbooks { get { return books; } }
         public Workbook ActiveWorkbook { get { return active; } }
         public object ActiveSheet { get { return active == null ? null : active.ActiveSheet; } }
-        public Range ActiveCell { get { return ActiveWorksheet == null ? null : ActiveWorksheet.Selection.TopLeft; } }
         public object Selection { get { return ActiveWorksheet == null ? null : ActiveWorksheet.Selection; } }
         public Window ActiveWindow { get { return active == null ? null : active.Window; } }
         public Sheets Worksheets { get { return active == null ? null : active.Worksheets; } }

@@ -32,7 +32,6 @@ namespace Microsoft.Office.Interop.Excel
         Workbooks Workbooks { get; }
         Workbook ActiveWorkbook { get; }
         object ActiveSheet { get; }
-        Range ActiveCell { get; }
         object Selection { get; }
         Window ActiveWindow { get; }
         Sheets Worksheets { get; }
