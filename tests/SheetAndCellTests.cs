@@ -118,6 +118,10 @@ namespace Tests
                 Assert.True(host.Control.ReadFunction(1, 2, ref formula, null));
                 Assert.Equal("=RC[-1]*2", formula);
                 Assert.Equal("10", host.Control.Read(1, 2, null));
+                host.Control.Write(2, 1, "=NA()", 0, 0, null);
+                host.Control.Write(2, 2, "=VALUE(\"pipe\")", 0, 0, null);
+                Assert.Equal("-2146826246", host.Control.Read(2, 1, null));
+                Assert.Equal("#VALUE!", host.Control.Read(2, 2, null));
             }
         }
 

@@ -125,6 +125,17 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private const int ErrorValue = -2146826273;
+        // Excel's code and text for each of ClosedXML's error values, in the order of its enumeration.
+        private static readonly (int Code, string Text)[] errors =
+        {
+            (-2146826265, "#REF!"),
+            (ErrorValue, "#VALUE!"),
+            (-2146826281, "#DIV/0!"),
+            (-2146826259, "#NAME?"),
+            (-2146826246, "#N/A"),
+            (-2146826288, "#NULL!"),
+            (-2146826252, "#NUM!"),
+        };
         private static readonly (XLBorderStyleValues Style, XlLineStyle Line, XlBorderWeight Weight)[] borderStyles =
         {
             (XLBorderStyleValues.None, XlLineStyle.xlLineStyleNone, XlBorderWeight.xlThin),
@@ -202,7 +213,8 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>
         /// Numbers read as double, text as string, an empty cell as null, and a formula as its
-        /// result; a formula that cannot be worked out gives Excel's #VALUE! error code.
+        /// result; a formula that cannot be worked out gives Excel's #VALUE! error code, and one
+        /// whose result is an error gives Excel's code for that error.
         /// </summary>
         public object Value2
         {
@@ -218,6 +230,8 @@ namespace Microsoft.Office.Interop.Excel
                 {
                     return ErrorValue;
                 }
+                if (value is Enum)
+                    return errors[Convert.ToInt32(value)].Code;
                 if (value is DateTime)
                     return ((DateTime)value).ToOADate();
                 if (value is TimeSpan)
@@ -260,7 +274,7 @@ namespace Microsoft.Office.Interop.Excel
 
         /// <summary>
         /// The value as shown, in the cell's number format; a formula that cannot be worked out
-        /// shows #VALUE!.
+        /// shows #VALUE!, and one whose result is an error shows Excel's text for that error.
         /// </summary>
         public object Text
         {
@@ -269,6 +283,8 @@ namespace Microsoft.Office.Interop.Excel
                 try
                 {
                     object value = First.Value;
+                    if (value is Enum)
+                        return errors[Convert.ToInt32(value)].Text;
                     ExcelNumberFormat.NumberFormat format = new ExcelNumberFormat.NumberFormat(First.Style.NumberFormat.Format ?? "");
                     if (value is string || !format.IsValid)
                         return First.GetFormattedString();
