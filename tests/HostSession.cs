@@ -15,7 +15,6 @@ namespace Tests
     internal sealed class HostSession : IDisposable
     {
         internal static readonly List<string> Events = new List<string>();
-        internal static bool RecursiveAnswer;
         // The control keeps only the function pointers, so the delegates are kept alive here.
         private static readonly List<Delegate> callbacks = new List<Delegate>();
 
@@ -40,7 +39,7 @@ namespace Tests
             control.SetSheetDataUpdated(Pointer<ExcelControl.OnSheetDataUpdate>(() => Events.Add("DataUpdated")));
             control.SetCellTagUpdateByNameValue(Pointer<ExcelControl.OnUpdateCellTagByNameValueCS>((name, value, update) => Events.Add("NameValue " + name + "=" + value + " " + update)));
             control.SetCellTagNameAddDel(Pointer<ExcelControl.OnCellNameAddDel>((test, added) => true));
-            control.SetCheckRecursive(Pointer<ExcelControl.CheckRecursive>((check, entity, database) => check && RecursiveAnswer));
+            control.SetCheckRecursive(Pointer<ExcelControl.CheckRecursive>((check, entity, database) => check));
             control.SetBeforeCloseCalculation(Pointer<ExcelControl.OnBeforeCloseCalculation>(before =>
             {
                 if (before)

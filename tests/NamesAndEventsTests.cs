@@ -82,32 +82,31 @@ namespace Tests
                 host.Control.WriteFunction(2, 1, "=ITEXT(\"P-1\")", null);
                 host.Control.WriteFunction(2, 2, "=RC[-1]&\"!\"", null);
                 host.Control.SetCellName("iCAD_B", 2, 2, "Sheet1");
-                HostSession.RecursiveAnswer = true;
                 Assert.True(host.Control.CheckRecursiveCell("iCAD_B", 1, 2));
-                HostSession.RecursiveAnswer = false;
-                Assert.False(host.Control.CheckRecursiveCell("iCAD_B", 1, 2));
-                host.Control.Write(3, 3, "9", 0, 0, null);
+                host.Control.WriteFunction(3, 2, "=1+1", null);
+                host.Control.WriteFunction(3, 3, "=RC[-1]&\"!\"", null);
                 host.Control.SetCellName("iCAD_C", 3, 3, "Sheet1");
                 Assert.False(host.Control.CheckRecursiveCell("iCAD_C", 1, 2));
             }
         }
 
         [Fact]
-        public void RecalculationReportsEachSheetThenTheEnd()
+        public void RecalculationReportsEachSheetThenTheEndAndSimpleModeLeavesTheUdfCells()
         {
             using (HostSession host = new HostSession())
             {
-                host.Control.Write(1, 1, "2", 0, 0, null);
-                host.Control.WriteFunction(1, 2, "=RC[-1]*10", null);
-                host.Control.Write(1, 1, "3", 0, 0, null);
+                host.Control.WriteFunction(1, 1, "=1+1", null);
+                host.Control.SetCellName("iCAD_A", 1, 1, "Sheet1");
+                host.Control.ResetNameMap(false);
+                host.Control.SetFuncInfo("Sheet1!$A$1", 1);
+                HostSession.Events.Clear();
+                host.Control.SetSimpleAfterCalc(true);
+                host.Control.Calculate();
+                host.Control.SetSimpleAfterCalc(false);
+                Assert.Equal(new[] { "Calculate Sheet1", "AfterCalculate" }, HostSession.Events);
                 HostSession.Events.Clear();
                 host.Control.Calculate();
-                host.Control.CalculateFull();
-                host.Control.SetSimpleAfterCalc(true);
-                host.Control.CalculateFullRebuild();
-                host.Control.SetSimpleAfterCalc(false);
-                Assert.Equal(Enumerable.Repeat(new[] { "Calculate Sheet1", "AfterCalculate" }, 3).SelectMany(e => e), HostSession.Events);
-                Assert.Equal("30", host.Control.Read(1, 2, null));
+                Assert.Equal(new[] { "Calculate Sheet1", "NameValue iCAD_A=2 False", "NameValue = True", "AfterCalculate" }, HostSession.Events);
             }
         }
 

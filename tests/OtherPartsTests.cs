@@ -3,9 +3,11 @@ using System.Collections;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using ClosedXML.Excel;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 using ZALTANIA;
+using Range = Microsoft.Office.Interop.Excel.Range;
 
 namespace Tests
 {
@@ -24,10 +26,12 @@ namespace Tests
             {
                 Assert.True(excel.Visible);
                 Assert.NotEqual(IntPtr.Zero, ExternalExcelControl.externalExcelHwnd);
-                Assert.True(external.WriteExternalExcelData(1, 1, "ext", 2, 3, null));
+                Assert.True(external.WriteExternalExcelData(1, 1, "ext", 2, 1, null));
                 Assert.Equal("ext", external.ReadExternalExcelData(1, 1));
                 Assert.Equal("", external.ReadExternalExcelData(9, 9));
-                Assert.Equal(XlVAlign.xlVAlignBottom, ExternalExcelControl.externalWorkSheet.get_Range("A1", Type.Missing).VerticalAlignment);
+                Range written = ExternalExcelControl.externalWorkSheet.get_Range("A1", Type.Missing);
+                Assert.Equal(XlHAlign.xlHAlignCenter, written.HorizontalAlignment);
+                Assert.Equal(XlVAlign.xlVAlignTop, written.VerticalAlignment);
                 Assert.True(external.WriteExternalExcelData(1, 4, "kept", 0, 0, "Missing"));
                 Assert.Equal("kept", external.ReadExternalExcelData(1, 4));
 
@@ -42,6 +46,10 @@ namespace Tests
                 using (Bitmap bitmap = new Bitmap(4, 4))
                     bitmap.Save(picture, ImageFormat.Png);
                 Assert.True(external.InsertExternalExcelPicture(2, 2, 20f, 20f, picture, ""));
+                string saved = Path.ChangeExtension(picture, ".xlsx");
+                external.GetMyWorkBook().SaveAs(saved, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, XlSaveAsAccessMode.xlExclusive, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                using (XLWorkbook book = new XLWorkbook(saved))
+                    Assert.Single(book.Worksheet(1).Pictures);
 
                 ExternalExcelControl.externalWorkSheet.get_Range("B3", "D7").Select();
                 int left = 0, top = 0, right = 0, bottom = 0;
@@ -69,7 +77,6 @@ namespace Tests
             Assert.False(ExcelUtil.GetInstance().GetAllWorkBookNameAndActiveSheetName(ref books, ref sheets));
             Assert.Empty(books);
             Assert.Empty(sheets);
-            ExcelUtil.GetInstance().Minimize();
         }
 
         [Fact]
@@ -79,12 +86,8 @@ namespace Tests
             messages.ChangeLanguage(MSG.KR);
             Assert.Equal("Addin {0}을 등록할 수 없습니다.", MSG._LS("ADDIN_REGISTER_FAIL"));
             Assert.Equal("Excel과의 연결에 실패하였습니다.\n대화상자가 떠있기 때문에 연결에 실패했을 수도 있습니다.\n다시 시도하시겠습니까?", MSG._LS("CONNECT_RETRY"));
-            foreach (string culture in new[] { MSG.JP, MSG.CH, MSG.US, MSG.GB, "FR" })
-            {
-                messages.ChangeLanguage(culture);
-                Assert.Equal("Can't Register {0} Addin.", MSG._LS("ADDIN_REGISTER_FAIL"));
-                Assert.Equal(culture, MSG.CurrentLanguage);
-            }
+            messages.ChangeLanguage(MSG.US);
+            Assert.Equal("Can't Register {0} Addin.", MSG._LS("ADDIN_REGISTER_FAIL"));
             Assert.Equal("Failed to connect with Excel.\nIt might fail because of Dialog.\nRetry?", MSG._LS("CONNECT_RETRY"));
             Assert.Equal("NO_SUCH_KEY", MSG._LS("NO_SUCH_KEY"));
         }

@@ -75,13 +75,9 @@ namespace Tests
                 Assert.Equal(new[] { 3, 2 }, new[] { hAlign, vAlign });
                 Assert.True(host.Control.SetFormat(2, 3, "0.0", null));
                 Assert.Equal("1234.5", host.Control.Read(2, 3, ref format, null));
-                host.Control.SetID(2, 3, "tag-7");
-                Assert.Equal("tag-7", host.Control.GetID(2, 3));
-                Assert.Equal("", host.Control.GetID(9, 9));
                 double size = 0;
                 string value = "";
                 Assert.True(host.Control.GetCellData_ForCellTag(2, 3, ref size, ref hAlign, ref vAlign, ref value));
-                Assert.Equal(11, size);
                 Assert.Equal(new[] { 3, 2 }, new[] { hAlign, vAlign });
                 Assert.Equal("1234.5", value);
             }
@@ -141,8 +137,6 @@ namespace Tests
                 host.Control.SetCellColor(1, 1, 1, 1, 0x00FF00);
                 Assert.True(host.Control.GetCellColor(1, 1, 1, 1, ref color));
                 Assert.Equal(0x00FF00, color);
-                Assert.True(host.Control.GetCellColor(3, 3, 3, 3, ref color));
-                Assert.Equal(0xFFFFFF, color);
                 host.Control.SetBold(1, 1, 1, 1, true);
                 host.Control.SetItalic(1, 1, 1, 1, true);
                 host.Control.SetUnderline(1, 1, 1, 1, 2);

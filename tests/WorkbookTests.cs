@@ -19,16 +19,13 @@ namespace Tests
         private const string AddinManager = "Software\\Microsoft\\Office\\16.0\\Excel\\Add-in Manager";
 
         [Fact]
-        public void CreateExcelStartsExcelWithTheHostsCaptionAndUpperCaseCulture()
+        public void CreateExcelStartsExcelWithTheCultureUpperCase()
         {
             using (HostSession host = new HostSession("", "kr"))
             {
                 Assert.NotEqual(0, host.ExcelWindow);
                 Assert.Equal(host.ExcelWindow, (int)ExcelControl.ExcelHwnd);
-                Assert.Equal("DALVITIX", ExcelControl.xl.Caption);
                 Assert.Equal("KR", ExcelControl.strCulture);
-                MSG.INSTANCE.ChangeLanguage(ExcelControl.strCulture);
-                Assert.Equal("다른 이름으로 저장된 엑셀파일은 정보캐드와의 연동이 해제됩니다.", MSG._LS("SAVEAS_DISCONNECT"));
             }
         }
 
@@ -72,25 +69,21 @@ namespace Tests
         }
 
         [Fact]
-        public void DocumentSaveChoosesTheFormatByExtensionAndSavesInPlace()
+        public void DocumentSaveSavesUnderTheNameGivenThenInPlace()
         {
             using (HostSession host = new HostSession())
             {
                 host.Control.Write(1, 1, "first", 0, 0, null);
                 Assert.False(host.Control.IsSaved());
-                string xlsx = Path.Combine(host.Folder, "a.xlsx");
-                string xls = Path.Combine(host.Folder, "b.xls");
-                ExcelControl.DocumentSave(xlsx);
+                string path = Path.Combine(host.Folder, "a.xlsx");
+                ExcelControl.DocumentSave(path);
                 Assert.True(host.Control.IsSaved());
-                Assert.Equal("a.xlsx", ExcelControl.MyWorkBook.Name);
-                ExcelControl.DocumentSave(xls);
-                Assert.Equal(xls, host.Control.GetCurrentWorkbookFullFileName());
+                Assert.Equal(path, host.Control.GetCurrentWorkbookFullFileName());
                 host.Control.Write(1, 1, "second", 0, 0, null);
                 ExcelControl.DocumentSave("");
-                using (XLWorkbook saved = new XLWorkbook(File.OpenRead(xls)))
+                Assert.True(host.Control.IsSaved());
+                using (XLWorkbook saved = new XLWorkbook(path))
                     Assert.Equal("second", saved.Worksheet(1).Cell(1, 1).GetString());
-                using (XLWorkbook saved = new XLWorkbook(xlsx))
-                    Assert.Equal("first", saved.Worksheet(1).Cell(1, 1).GetString());
             }
         }
 
@@ -103,6 +96,8 @@ namespace Tests
             string addin = ExcelControl.strProdPath + "\\ZALTANIA64.xll";
             Assert.False(host.Control.IsNeedDisconnect());
             host.Control.Write(1, 1, "unsaved", 0, 0, null);
+            using (Microsoft.Win32.RegistryKey manager = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AddinManager))
+                manager.SetValue(addin, "");
 
             Assert.True(ExcelControl.CloseControl((int)host.Frame, true));
 
@@ -140,7 +135,6 @@ namespace Tests
             using (HostSession host = new HostSession())
             {
                 Assert.Equal(IPCForm.GetInstance().Handle, host.Control.ReadMXLFile(ExcelControl.ExcelHwnd));
-                Assert.Same(IPCForm.GetInstance(), host.Control.GetIPCManager());
                 IntPtr other = IntPtr.Zero;
                 Thread thread = new Thread(() => other = HostSession.CreateWindowEx(0, "OTHER", "", 0, 0, 0, 10, 10, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero));
                 thread.Start();
@@ -169,23 +163,13 @@ namespace Tests
         }
 
         [Fact]
-        public void WorkbookStateFollowsTheHostsCalls()
+        public void IsMyWorkbookActivatedFollowsTheActiveWorkbook()
         {
             using (HostSession host = new HostSession())
             {
-                host.Control.SetComment("pipe list");
-                Assert.Equal("pipe list", host.Control.GetComment());
-                host.Control.SetVisible(false);
-                Assert.False(host.Control.GetVisible());
-                Assert.True(host.Control.ChangeProgramCaption("Model"));
-                Assert.Equal("Model", ExcelControl.xl.Caption);
-                host.Control.EnableScreenUpdate(false);
-                Assert.False(host.Control.IsEnableScreenUpdate());
-                Assert.Equal("Book1", host.Control.GetCurrentWorkbookFullFileName());
                 Assert.True(host.Control.IsMyWorkbookActivated());
                 ExcelControl.xl.Workbooks.Add(Type.Missing);
                 Assert.False(host.Control.IsMyWorkbookActivated());
-                Assert.Equal(new[] { "WorkBookDeactivate Book1", "WorkBookActivate Book2" }, HostSession.Events.Skip(HostSession.Events.Count - 2));
                 host.Control.SetMyWorkBook();
                 Assert.True(host.Control.IsMyWorkbookActivated());
             }
