@@ -1,6 +1,5 @@
 using System;
 using System.IO.MemoryMappedFiles;
-using System.Linq;
 using Microsoft.Office.Interop.Excel;
 using Xunit;
 using ZALTANIA;
