@@ -55,6 +55,9 @@ namespace Tests
                 int left = 0, top = 0, right = 0, bottom = 0;
                 Assert.True(external.GetExternalExcelRange(ref left, ref top, ref right, ref bottom));
                 Assert.Equal(new[] { 2, 3, 4, 7 }, new[] { left, top, right, bottom });
+                // A chart sheet active at connect leaves no worksheet to write to.
+                ExternalExcelControl.externalWorkSheet = null;
+                Assert.False(external.WriteExternalExcelData(1, 1, "x", 0, 0, null));
 
                 external.DisConnectExternalExcel();
                 Assert.Null(ExternalExcelControl.externalXl);

@@ -138,7 +138,14 @@ namespace ZALTANIA
 
                     ExcelControl excelControl = ExcelControl.GetInstance();
                     if (externalWorkBook == excelControl.GetMyWorkBook())
+                    {
+                        // The workbook and application belong to ExcelControl, so they are dropped
+                        // here without being released.
+                        externalWorkBook = null;
+                        externalXl = null;
+                        externalExcelHwnd = IntPtr.Zero;
                         return false;
+                    }
 
                     // The active sheet can be a chart sheet, in which case the cast yields null.
                     externalWorkSheet = externalWorkBook.ActiveSheet as Excel.Worksheet;
@@ -245,6 +252,12 @@ namespace ZALTANIA
                         return false;
                     }
                 }
+            }
+
+            // The sheet stays null when a chart sheet was active at connect.
+            if (externalWorkSheet == null)
+            {
+                return false;
             }
 
             //XlCellType.xlCellTypeLastCell 사용 시 메모리 증가 현상 발견
@@ -495,6 +508,11 @@ namespace ZALTANIA
             }
 
 
+            if (externalWorkSheet == null)
+            {
+                return false;
+            }
+
             //!----------------------------------------------------------------------
             //! Save Left ,,Top
             //!
@@ -558,6 +576,11 @@ namespace ZALTANIA
                         return false;
                     }
                 }
+            }
+
+            if (externalWorkSheet == null)
+            {
+                return false;
             }
 
             Microsoft.Office.Core.MsoTriState enShowLink = Microsoft.Office.Core.MsoTriState.msoFalse;
@@ -676,7 +699,7 @@ namespace ZALTANIA
             if (externalWorkBook != null ||
                 externalWorkSheet != null)
             {
-                if (Marshal.IsComObject(externalWorkSheet))
+                if (externalWorkSheet != null && Marshal.IsComObject(externalWorkSheet))
                     System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalWorkSheet);
                 if (Marshal.IsComObject(externalXl.Worksheets))
                     System.Runtime.InteropServices.Marshal.FinalReleaseComObject(externalXl.Worksheets);
