@@ -172,7 +172,7 @@ namespace ZALTANIA
         /// </summary>
         public bool GetAllWorkBookNameAndActiveSheetName(ref ArrayList arWorkBookNames, ref ArrayList arSheetNames)
         {
-            // Both lists are cleared before any check, so on a false result they are always empty.
+            // Both lists are cleared before any check, so they hold only what this call reads.
             // On success, index i of one list pairs with index i of the other.
             arWorkBookNames.Clear();
             arSheetNames.Clear();
@@ -207,11 +207,10 @@ namespace ZALTANIA
                         //解析
                         foreach (Excel.Workbook workBook in Xapp.Workbooks)
                         {
-                            // The "as" cast yields null when the active sheet is a chart sheet, so
-                            // reading Name then throws. That lands in the catch below, and the
-                            // lists keep only the workbooks read before it.
+                            // The "as" cast yields null when the active sheet is a chart sheet, and
+                            // that workbook is then listed with an empty sheet name.
                             Excel.Worksheet sheetWork = workBook.ActiveSheet as Excel.Worksheet;
-                            string activeSheetName = sheetWork.Name;
+                            string activeSheetName = sheetWork != null ? sheetWork.Name : "";
                             arWorkBookNames.Add(workBook.Name);
                             arSheetNames.Add(activeSheetName);
                         }
@@ -219,6 +218,7 @@ namespace ZALTANIA
                     catch (Exception e)
                     {
                         System.Windows.Forms.MessageBox.Show(e.Message);
+                        return false;
                     }
                     finally
                     {
@@ -226,9 +226,8 @@ namespace ZALTANIA
                         // objects obtained in the loop are left to the runtime.
                         if (Xapp != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(Xapp);
                     }
-                    // Returns true whenever the process was found, even if the attach or the
-                    // listing failed after the message box was shown. Callers must check the list
-                    // counts, not just this result.
+                    // Reached only when the attach and the listing succeeded; a failure returns
+                    // false from the catch above once the message box is closed.
                     return true;
                 }
             }
