@@ -82,6 +82,8 @@ namespace Tests
                 host.Control.WriteFunction(2, 2, "=RC[-1]&\"!\"", null);
                 host.Control.SetCellName("iCAD_B", 2, 2, "Sheet1");
                 Assert.True(host.Control.CheckRecursiveCell("iCAD_B", 1, 2));
+                host.Control.SetCellName("iCAD_A", 2, 1, "Sheet1");
+                Assert.True(host.Control.CheckRecursiveCell("iCAD_A", 1, 2));
                 host.Control.WriteFunction(3, 2, "=1+1", null);
                 host.Control.WriteFunction(3, 3, "=RC[-1]&\"!\"", null);
                 host.Control.SetCellName("iCAD_C", 3, 3, "Sheet1");

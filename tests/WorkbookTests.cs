@@ -49,7 +49,7 @@ namespace Tests
         }
 
         [Fact]
-        public void LoadDocumentOpensAnExistingWorkbookAndThrowsForAMissingOne()
+        public void LoadDocumentOpensAnExistingWorkbookAndFailsForAMissingOne()
         {
             string folder = Path.Combine(Path.GetTempPath(), "norbevia-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -64,7 +64,7 @@ namespace Tests
                 Assert.Equal("kept", host.Control.Read(1, 1, null));
                 Assert.Equal(path, host.Control.GetCurrentWorkbookFullFileName());
                 Assert.Contains("WorkBookActivate model.xlsx", HostSession.Events);
-                Assert.Throws<FileNotFoundException>(() => ExcelControl.LoadDocument((int)host.Frame, Path.Combine(folder, "missing.xlsx"), 0, false));
+                Assert.Equal(0, ExcelControl.LoadDocument((int)host.Frame, Path.Combine(folder, "missing.xlsx"), 0, false));
             }
         }
 

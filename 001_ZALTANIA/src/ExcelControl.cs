@@ -164,8 +164,8 @@ namespace ZALTANIA
         /// <summary>
         /// This is a reference-counted guard that sets m_bClosingControl while a close is running,
         /// so long loops elsewhere can stop early through IsClosingExcel. The count is static, so
-        /// nested guards share it; only the first guard stores the control, and only the finalizer
-        /// run that brings the count back to zero clears the flag.
+        /// nested guards share it; every guard stores the control, only the first sets the flag, and
+        /// only the finalizer run that brings the count back to zero clears it.
         /// </summary>
         public class CSmartFlagExcelClosing
         {
@@ -174,9 +174,9 @@ namespace ZALTANIA
             public CSmartFlagExcelClosing(ExcelControl excelCtrl)
             {
                 m_nRef++;
+                m_excelCtrl = excelCtrl;
                 if (m_nRef > 1)
                     return;
-                m_excelCtrl = excelCtrl;
                 if (m_excelCtrl != null)
                     m_excelCtrl.m_bClosingControl = true;
             }
@@ -210,8 +210,9 @@ namespace ZALTANIA
             m_mapName2Addr = new Dictionary<string, string>();
         }
         /// <summary>
-        /// The finalizer deletes every .mxl handle file under the per-user NORBEVIA folder, not
-        /// only this process's file. Those files let other components find the IPC window.
+        /// The finalizer deletes this instance's .mxl handle file under the per-user NORBEVIA
+        /// folder; the files of other instances stay, since they let other components find their
+        /// IPC windows.
         /// </summary>
         ~ExcelControl()
         {
@@ -220,7 +221,8 @@ namespace ZALTANIA
             if (Directory.Exists(mxlFilePath))
             {
                 foreach (string strFile in Directory.GetFiles(mxlFilePath, "*.mxl", SearchOption.AllDirectories))
-                    File.Delete(strFile);
+                    if (Path.GetFileName(strFile) == Path.GetFileName(strMXLFilePath))
+                        File.Delete(strFile);
             }
         }
         /// <summary>
@@ -640,7 +642,7 @@ namespace ZALTANIA
         private void OnNewSheet(Microsoft.Office.Interop.Excel.Workbook Wb, object Sh)
         {
             Worksheet ws = Sh as Worksheet;
-            if (m_NewSheetEventHandler != null)
+            if (m_NewSheetEventHandler != null && ws != null)
             {
                 m_NewSheetEventHandler(Wb.Name, ws.Name);
             }
@@ -1158,8 +1160,10 @@ namespace ZALTANIA
 
                 if (!Win32API.IsWow64Process(handleProc, out bIsWow64))
                 {
+                    Win32API.CloseHandle(handleProc);
                     return cName;
                 }
+                Win32API.CloseHandle(handleProc);
                 if (!bIsWow64)
                    cName = "ZALTANIA64.xll";
             }
@@ -1184,8 +1188,12 @@ namespace ZALTANIA
                 
             Object CheckForError = regKeyHKCU.GetValue(cPath);
             if (CheckForError == null)
+            {
+                regKeyHKCU.Close();
                 return false;
+            }
             regKeyHKCU.DeleteValue(cPath, false);
+            regKeyHKCU.Close();
             return true;
         }
         /// <summary>
@@ -1564,12 +1572,19 @@ namespace ZALTANIA
                 return 0;
         }
         /// <summary>
-        /// This throws, rather than returning false, when the file is locked for reading or
-        /// missing; LoadDocument lets that exception reach its caller.
+        /// Returns false when the file is locked for reading or missing, so LoadDocument fails
+        /// without opening it.
         /// </summary>
         public bool isUsableFile(string filepath)
         {
-            System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read).Close();
+            try
+            {
+                System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read).Close();
+            }
+            catch
+            {
+                return false;
+            }
             return true;
         }
         public bool LoadDocument(IntPtr hParentWnd, string t_filename, int bVisiable, bool bOpenAfterFocusDALVITIX)
@@ -3362,12 +3377,19 @@ namespace ZALTANIA
 				{
 					if (IsClosingExcel() == true)
 						return;
-					Range rangeSource = ExcelControl.xl.get_Range(strName, System.Type.Missing);
-					strCellAddr = GetCellAddress(rangeSource);
-					if (strCellAddr.Length > 0 && m_mapAddr2Name.ContainsKey(strCellAddr))
+					// A cell that fails is skipped, and the others are still sent.
+					try
 					{
-						m_CellTagUpdateByNameValue(m_mapAddr2Name[strCellAddr], ReadByName(m_mapAddr2Name[strCellAddr]), false);
-						bUpdated = true;
+						Range rangeSource = ExcelControl.xl.get_Range(strName, System.Type.Missing);
+						strCellAddr = GetCellAddress(rangeSource);
+						if (strCellAddr.Length > 0 && m_mapAddr2Name.ContainsKey(strCellAddr))
+						{
+							m_CellTagUpdateByNameValue(m_mapAddr2Name[strCellAddr], ReadByName(m_mapAddr2Name[strCellAddr]), false);
+							bUpdated = true;
+						}
+					}
+					catch (Exception )
+					{
 					}
 				}
 			}
@@ -3435,16 +3457,23 @@ namespace ZALTANIA
                 if (rangeSrc != null)
                 {
                     string cVal, cFormula;
-                    foreach (Range cell in rangeSrc.Precedents.Cells)
+                    // Precedents throws when there are none; the cell itself is still checked then.
+                    try
                     {
-                        cVal = cell.FormulaR1C1.ToString();
-                        cFormula = cVal.ToUpper();
-                        if (cFormula.Contains("=ITEXT") || cFormula.Contains("=OTAG"))
+                        foreach (Range cell in rangeSrc.Precedents.Cells)
                         {
-                            cell.FormulaR1C1 = cVal;
-                            if (m_CheckRecursive(true, 0, 0))
-                                return true;
+                            cVal = cell.FormulaR1C1.ToString();
+                            cFormula = cVal.ToUpper();
+                            if (cFormula.Contains("=ITEXT") || cFormula.Contains("=OTAG"))
+                            {
+                                cell.FormulaR1C1 = cVal;
+                                if (m_CheckRecursive(true, 0, 0))
+                                    return true;
+                            }
                         }
+                    }
+                    catch (Exception )
+                    {
                     }
                     cVal = rangeSrc.FormulaR1C1.ToString();
                     cFormula = cVal.ToUpper();
@@ -3583,7 +3612,8 @@ namespace ZALTANIA
                 return;
             }
             string strCellAddr;
-            foreach (Name name in ExcelControl.xl.Names)
+            // The names are copied first: deleting one while Excel enumerates them shifts the rest.
+            foreach (Name name in new List<Name>(System.Linq.Enumerable.Cast<Name>(ExcelControl.xl.Names)))
             {
                 if (ExcelControl.MyWorkBook == null)
                     break;

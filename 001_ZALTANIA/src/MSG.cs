@@ -129,6 +129,10 @@ namespace ZALTANIA
 
             _currentLanguage = culture;
 
+            // The previous manager's resource files are closed before the new one opens its own.
+            if (_resManager != null)
+                _resManager.ReleaseAllResources();
+
             switch (culture)
             {
                 case KR:

@@ -311,6 +311,11 @@ int IsWow64Process(long process, int *wow64)
     return process != 0;
 }
 
+int CloseHandle(long handle)
+{
+    return handle != 0;
+}
+
 int GetRunningObjectTable(int reserved, void **table)
 {
     *table = NULL;

@@ -33,6 +33,9 @@ namespace Utility
         [DllImport("kernel32.dll")]
         public static extern bool IsWow64Process(IntPtr hProcess, out bool wow64Process);
 
+        [DllImport("kernel32.dll")]
+        public static extern bool CloseHandle(IntPtr hObject);
+
         [DllImport("user32.dll")]
         public static extern int SetParent(int hWndChild, int hWndNewParent);
 
