@@ -149,7 +149,7 @@ namespace ZALTANIA
         private OnWorkSheetChangeValueEventHandlerCS      m_WorkSheetChangeValueEventHandler = null;
         private OnWorkSheetInsertDeleteRowColumnEventAdapterCS    m_WorkSheetInsertDeleteRowColumnEventAdapter = null;
         private OnWorkbookAfterCalculateCS                m_WorkbookAfterCalculateCS = null;
-        private OnSheetDataUpdate                         m_SheetDateUpdated = null;
+        private OnSheetDataUpdate                         m_SheetDataUpdated = null;
         private OnUpdateCellTagByNameValueCS              m_CellTagUpdateByNameValue = null;
         private OnUpdateCellNameAddress                   m_UpdateCellNameAddress = null;
         private OnCellNameAddDel                          m_CellTagNameAddDel = null;
@@ -303,8 +303,8 @@ namespace ZALTANIA
         }
         public void SetSheetDataUpdated(IntPtr pFunc)
         {
-            m_SheetDateUpdated = (OnSheetDataUpdate)Marshal.GetDelegateForFunctionPointer(pFunc, typeof(OnSheetDataUpdate));
-            Debug.Assert(m_SheetDateUpdated != null);
+            m_SheetDataUpdated = (OnSheetDataUpdate)Marshal.GetDelegateForFunctionPointer(pFunc, typeof(OnSheetDataUpdate));
+            Debug.Assert(m_SheetDataUpdated != null);
         }
         public void SetRemoveWorkSheetEventHandler(IntPtr pFunc)
         {
@@ -658,9 +658,9 @@ namespace ZALTANIA
             // they are passed on as one bulk data-updated notice instead of a per-cell walk;
             // 17179869184 is 2^34 cells. CountLarge is used because Count can overflow on ranges
             // that size.
-            if ((long)Target.Cells.CountLarge >= 17179869184 && m_SheetDateUpdated != null)
+            if ((long)Target.Cells.CountLarge >= 17179869184 && m_SheetDataUpdated != null)
             {
-                m_SheetDateUpdated();
+                m_SheetDataUpdated();
                 return;
             }
 
@@ -687,8 +687,8 @@ namespace ZALTANIA
                             Range rangeChanged = Target;
                             if (rangeChanged == null)
                             {
-                                if (bDataUpdated && m_SheetDateUpdated != null)
-                                    m_SheetDateUpdated();
+                                if (bDataUpdated && m_SheetDataUpdated != null)
+                                    m_SheetDataUpdated();
                                 return;
                             }
 
@@ -718,10 +718,10 @@ namespace ZALTANIA
                                     // ranges, so the Length check skips them.
                                     if (strCellAddr.Length > 0 && m_mapAddr2Name.ContainsKey(strCellAddr))
                                     {
-                                        // IsMovedNamedRange may remap m_mapAddr2Name while this
+                                        // UpdateMovedNamedRange may remap m_mapAddr2Name while this
                                         // loop is running, so it is called only after the cell's
                                         // value and address have been captured.
-                                        IsMovedNamedRange(strCellAddr, ref bUpdated);
+                                        UpdateMovedNamedRange(strCellAddr, ref bUpdated);
                                         bUpdated = true;
                                     }
                                 }
@@ -750,20 +750,20 @@ namespace ZALTANIA
                                 // m_usedRowCount is the row just past the used range, as taken on
                                 // the last selection or right-click; if the used range now ends
                                 // further down, rows were inserted, otherwise deleted.
-                                bInserted = m_usedRowCount < ws.UsedRange.Row + ws.UsedRange.Rows.Count ? true : false;
+                                bInserted = m_usedRowCount < ws.UsedRange.Row + ws.UsedRange.Rows.Count;
                                 // When the used range does not start at row 1, the rows above it
                                 // are added into the union, so the intersect below still covers
                                 // inserted rows that lie above the used data.
                                 if (ws.UsedRange.Row > 1)
                                 {
                                     string first = (ws.Cells[1, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    string temp = (ws.Cells[ws.UsedRange.Row, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    Range rangeFirst_Temp = ws.get_Range(first, temp);
-                                    rangeUsed = ExcelControl.xl.Union(rangeFirst_Temp, ws.UsedRange);
+                                    string last = (ws.Cells[ws.UsedRange.Row, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
+                                    Range rangeBefore = ws.get_Range(first, last);
+                                    rangeUsed = ExcelControl.xl.Union(rangeBefore, ws.UsedRange);
                                     if (rangeUsed == null)
                                     {
-                                        if (bDataUpdated && m_SheetDateUpdated != null)
-                                            m_SheetDateUpdated();
+                                        if (bDataUpdated && m_SheetDataUpdated != null)
+                                            m_SheetDataUpdated();
                                         return;
                                     }
                                 }
@@ -772,17 +772,17 @@ namespace ZALTANIA
                             {
                                 // The same before/after comparison as for rows, done on the column
                                 // just past the used range.
-                                bInserted = m_usedColumnCount < ws.UsedRange.Column + ws.UsedRange.Columns.Count ? true : false;
+                                bInserted = m_usedColumnCount < ws.UsedRange.Column + ws.UsedRange.Columns.Count;
                                 if (ws.UsedRange.Column > 1)
                                 {
                                     string first = (ws.Cells[1, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    string temp = (ws.Cells[1, ws.UsedRange.Column] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    Range rangeFirst_Temp = ws.get_Range(first, temp);
-                                    rangeUsed = ExcelControl.xl.Union(rangeFirst_Temp, ws.UsedRange);
+                                    string last = (ws.Cells[1, ws.UsedRange.Column] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
+                                    Range rangeBefore = ws.get_Range(first, last);
+                                    rangeUsed = ExcelControl.xl.Union(rangeBefore, ws.UsedRange);
                                     if (rangeUsed == null)
                                     {
-                                        if (bDataUpdated && m_SheetDateUpdated != null)
-                                            m_SheetDateUpdated();
+                                        if (bDataUpdated && m_SheetDataUpdated != null)
+                                            m_SheetDataUpdated();
                                         return;
                                     }
                                 }
@@ -798,21 +798,21 @@ namespace ZALTANIA
                                     // the intersect would drop them.
                                     nRowColCnt = m_usedRowCount - (ws.UsedRange.Row + ws.UsedRange.Rows.Count);
                                     string first = (ws.Cells[1, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    string temp = (ws.Cells[m_usedRowCount + nRowColCnt, ws.UsedRange.Columns.Count] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    rangeAdded = ws.get_Range(first, temp);
+                                    string last = (ws.Cells[m_usedRowCount + nRowColCnt, ws.UsedRange.Columns.Count] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
+                                    rangeAdded = ws.get_Range(first, last);
                                 }
                                 else
                                 {
                                     nRowColCnt = m_usedColumnCount - (ws.UsedRange.Column + ws.UsedRange.Columns.Count);
                                     string first = (ws.Cells[1, 1] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    string temp = (ws.Cells[ws.UsedRange.Rows.Count, m_usedColumnCount + nRowColCnt] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
-                                    rangeAdded = ws.get_Range(first, temp);
+                                    string last = (ws.Cells[ws.UsedRange.Rows.Count, m_usedColumnCount + nRowColCnt] as Range).get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, false, false).ToString();
+                                    rangeAdded = ws.get_Range(first, last);
                                 }
                                 rangeUsed = ExcelControl.xl.Union(rangeAdded, ws.UsedRange);
                                 if (rangeUsed == null)
                                 {
-                                    if (bDataUpdated && m_SheetDateUpdated != null)
-                                        m_SheetDateUpdated();
+                                    if (bDataUpdated && m_SheetDataUpdated != null)
+                                        m_SheetDataUpdated();
                                     return;
                                 }
                             }
@@ -820,11 +820,11 @@ namespace ZALTANIA
                             // Only the part of the target that overlaps the current or former used
                             // range is reported, so deleting or inserting whole rows far below the
                             // data produces no indexes.
-                            Range rangeCommon = (Range)ExcelControl.xl.Intersect(Target, rangeUsed);
+                            Range rangeCommon = ExcelControl.xl.Intersect(Target, rangeUsed);
                             if (rangeCommon == null)
                             {
-                                if (bDataUpdated && m_SheetDateUpdated != null)
-                                    m_SheetDateUpdated();
+                                if (bDataUpdated && m_SheetDataUpdated != null)
+                                    m_SheetDataUpdated();
                                 return;
                             }
 
@@ -887,11 +887,11 @@ namespace ZALTANIA
                                                 // from m_globalSumRowCol; it does nothing in release
                                                 // builds.
                                                 Debug.Assert(m_arRowCol.Count != m_globalSumRowCol);
-                                                int[] dummy = new int[m_arRowCol.Count];
+                                                int[] arBufferedRowCols = new int[m_arRowCol.Count];
 
                                                 for (int i = 0; i < m_arRowCol.Count; ++i)
-                                                    dummy[i] = (int)m_arRowCol[i];
-                                                m_WorkSheetInsertDeleteRowColumnEventAdapter(ws.Name.ToString(), bFullRow, bInserted, dummy, m_arRowCol.Count);
+                                                    arBufferedRowCols[i] = (int)m_arRowCol[i];
+                                                m_WorkSheetInsertDeleteRowColumnEventAdapter(ws.Name.ToString(), bFullRow, bInserted, arBufferedRowCols, m_arRowCol.Count);
                                                 bDataUpdated = false;
                                             }
                                             else
@@ -926,11 +926,11 @@ namespace ZALTANIA
                                                 for (int i = 0; i < arRowCols.Count; ++i)
                                                     m_arRowCol.Add(arRowColsInt[i]);
 
-                                                int[] dummy = new int[m_arRowCol.Count];
+                                                int[] arBufferedRowCols = new int[m_arRowCol.Count];
 
                                                 for (int i = 0; i < m_arRowCol.Count; ++i)
-                                                    dummy[i] = (int)m_arRowCol[i];
-                                                m_WorkSheetInsertDeleteRowColumnEventAdapter(ws.Name.ToString(), bFullRow, bInserted, dummy, m_arRowCol.Count);
+                                                    arBufferedRowCols[i] = (int)m_arRowCol[i];
+                                                m_WorkSheetInsertDeleteRowColumnEventAdapter(ws.Name.ToString(), bFullRow, bInserted, arBufferedRowCols, m_arRowCol.Count);
                                                 bDataUpdated = false;
                                             }
                                             else
@@ -956,8 +956,8 @@ namespace ZALTANIA
             // This is reached whenever no specific callback consumed the change, including when
             // ScreenUpdating is off or the sheet is not a Worksheet, so the native side always
             // gets at least a generic notice.
-            if (bDataUpdated && m_SheetDateUpdated != null)
-                m_SheetDateUpdated();
+            if (bDataUpdated && m_SheetDataUpdated != null)
+                m_SheetDataUpdated();
         }
         private void OnSheetCalculate(object Sh)
         {
@@ -1153,7 +1153,7 @@ namespace ZALTANIA
                 // is kept.
                 IntPtr handleProc = Win32API.OpenProcess(0x1FFFFF, 0, nPID);
 
-                if (handleProc == (IntPtr)0)
+                if (handleProc == IntPtr.Zero)
                 {
                     return cName;
                 }
@@ -1503,7 +1503,7 @@ namespace ZALTANIA
         /// <summary>
         /// Finds a workbook in the running object table, either by a moniker display name
         /// containing the file name or by a workbook FullName containing it. Case is ignored for
-        /// the display name only, because temp2 is upper-cased while FullName is not.
+        /// the display name only, because the file name is upper-cased while FullName is not.
         /// </summary>
         private Workbook RetrieveDocument(string xlfile)
         {
@@ -1527,21 +1527,21 @@ namespace ZALTANIA
                     string name;
                     monikers[0].GetDisplayName(bindCtx, null, out name);
                     Marshal.ReleaseComObject(bindCtx);
-                    string temp1 = name.ToUpper();
-                    string temp2 = xlfile.ToUpper();
+                    string strUpperName = name.ToUpper();
+                    string strUpperFile = xlfile.ToUpper();
 
                     object obj;
                     rot.GetObject(monikers[0], out obj);
                     if (obj != null)
                     {
-                        if (temp1.IndexOf(temp2) != -1)
+                        if (strUpperName.IndexOf(strUpperFile) != -1)
                         {
                             return obj as Workbook;
                         }
                         else if (obj is Workbook)
                         {
                             Workbook wb = obj as Workbook;
-                            if (wb != null && wb.FullName.IndexOf(temp2) != -1)
+                            if (wb != null && wb.FullName.IndexOf(strUpperFile) != -1)
                             {
                                 return obj as Workbook;
                             }
@@ -1616,9 +1616,7 @@ namespace ZALTANIA
             {
                 try
                 {
-                    object Nothing = null;
-
-                    MyWorkBook.Close(Nothing, Nothing, Nothing);
+                    MyWorkBook.Close(null, null, null);
                 }
                 catch
                 {
@@ -1631,11 +1629,10 @@ namespace ZALTANIA
             {
                 // bVisiable equal to 0 means the Excel window is embedded: it is reparented into
                 // the host window and its system menu is stripped.
-                if (bVisiable == 0 && hParentWnd != (IntPtr)0)
+                if (bVisiable == 0 && hParentWnd != IntPtr.Zero)
                 {
                     Win32API.SetParent((int)ExcelControl.ExcelHwnd, (int)hParentWnd);
                 }
-                Object filename = strfilename;
                 Object missing = System.Reflection.Missing.Value;
 
                 try
@@ -1652,13 +1649,13 @@ namespace ZALTANIA
                     if (ExcelControl.xl != null && ExcelControl.xl.Workbooks != null)
                     {
                         if (0 == String.Compare(strfilename, "") || strfilename == null)
-                            ExcelControl.MyWorkBook = (Workbook)ExcelControl.xl.Workbooks.Add(Missing.Value);
+                            ExcelControl.MyWorkBook = ExcelControl.xl.Workbooks.Add(Missing.Value);
                         else
                         {
                             // The twelfth argument to Workbooks.Open, AddToMru, is true, so the
                             // file is added to Excel's recent list.
                             ExcelControl.MyWorkBook =
-                                        (Workbook)ExcelControl.xl.Workbooks.Open(filename.ToString(),
+                                        ExcelControl.xl.Workbooks.Open(strfilename,
                                                        missing, missing, missing, missing, missing,
                                                        missing, missing, missing, missing, missing,
                                                        true, missing, missing, missing);
@@ -1676,7 +1673,7 @@ namespace ZALTANIA
                     return false;
                 }
 
-                if (hParentWnd != (IntPtr)0 && ViewHiddenMode == 0)
+                if (hParentWnd != IntPtr.Zero && ViewHiddenMode == 0)
                 {
                     try
                     {
@@ -1701,7 +1698,7 @@ namespace ZALTANIA
                 }
                 try
                 {
-                    if (bVisiable == 0 && hParentWnd != (IntPtr)0)
+                    if (bVisiable == 0 && hParentWnd != IntPtr.Zero)
                     {
                         // The original Excel rectangle is captured only once, on the first embed,
                         // when oldExcelPos is still empty.
@@ -1722,7 +1719,7 @@ namespace ZALTANIA
                     ExcelControl.xl.Visible = true;
                     ExcelControl.xl.ActiveWindow.Activate();
                 }
-                if (ViewHiddenMode == 0 && ParentWnd != (IntPtr)0)
+                if (ViewHiddenMode == 0 && ParentWnd != IntPtr.Zero)
                 {
                     Win32API.DrawMenuBar((int)ExcelControl.ExcelHwnd);
                 }
@@ -1810,7 +1807,6 @@ namespace ZALTANIA
         }
         public void DocumentSave_Managed(string saveFileName)
         {
-            Object saveas = saveFileName;
             try
             {
                 if (saveFileName == "")//Default,just save
@@ -1829,7 +1825,7 @@ namespace ZALTANIA
                         fileformat = Microsoft.Office.Interop.Excel.XlFileFormat.xlExcel12;
                     else
                         fileformat = Missing.Value;
-                    MyWorkBook.SaveAs(saveas,    // FileName
+                    MyWorkBook.SaveAs(saveFileName,    // FileName
                         fileformat, // FileFormat
                         Missing.Value,       // Password
                         Missing.Value,       // WriteResPassword
@@ -1909,7 +1905,7 @@ namespace ZALTANIA
         static public Form GetTopMostWindow(IntPtr hWnd_mainFrm)
         {
             Form frm = null;
-            IntPtr handle = Win32API.GetTopWindow((IntPtr)0);
+            IntPtr handle = Win32API.GetTopWindow(IntPtr.Zero);
             if (handle != IntPtr.Zero)
             {
                 // Walks the Z-order from the top until it reaches a visible window that belongs to
@@ -3519,7 +3515,7 @@ namespace ZALTANIA
         /// is told the new position. An entry already at that address whose name no longer exists
         /// is first reported with row and column -1, then removed.
         /// </summary>
-        private void IsMovedNamedRange(string strCellAddr, ref bool bUpdated)
+        private void UpdateMovedNamedRange(string strCellAddr, ref bool bUpdated)
         {
             try
             {
@@ -3542,7 +3538,7 @@ namespace ZALTANIA
                         m_mapName2Addr[strName] = strNew;
                         if (m_UpdateCellNameAddress != null)
                         {
-                            m_UpdateCellNameAddress(strName, ((Worksheet)range.Worksheet).Name.ToString(), range.Row - 1, range.Column - 1);
+                            m_UpdateCellNameAddress(strName, range.Worksheet.Name, range.Row - 1, range.Column - 1);
                         }
                     }
                 }
@@ -3584,7 +3580,7 @@ namespace ZALTANIA
                             break;
                         if (name.Name.Contains("iCAD_") == true)
                         {
-                            Range range = (Range)name.RefersToRange;
+                            Range range = name.RefersToRange;
                             strCellAddr = GetCellAddress(range);
                             if (range != null && range.Count == 1 && strCellAddr.Length > 0)
                             {
@@ -3642,7 +3638,7 @@ namespace ZALTANIA
 					return;
                 if (name.Name.Contains("iCAD_") == true)
                 {
-                    Range range = (Range)name.RefersToRange;
+                    Range range = name.RefersToRange;
                     strCellAddr = GetCellAddress(range);
                     if (range != null && range.Count == 1 && strCellAddr.Length > 0)
                     {
@@ -3688,7 +3684,7 @@ namespace ZALTANIA
         /// </summary>
         public void CreateMXLFile()
         {
-            if (ExcelHwnd != new IntPtr(0) && ParentDALVITIXProgramHwnd != new IntPtr(0))
+            if (ExcelHwnd != IntPtr.Zero && ParentDALVITIXProgramHwnd != IntPtr.Zero)
             {
                 IPCManager = IPCForm.GetInstance();
                 if (IPCManager.IsHandleCreated == false)
@@ -3716,8 +3712,8 @@ namespace ZALTANIA
         }
         public IntPtr ReadMXLFile(IntPtr hExcel)
         {
-            if (hExcel == new IntPtr(0))
-                return new IntPtr(0);
+            if (hExcel == IntPtr.Zero)
+                return IntPtr.Zero;
             string mxlFilePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             mxlFilePath += "\\NORBEVIA\\";
             uint nProcessID = 0;
@@ -3743,9 +3739,9 @@ namespace ZALTANIA
                         }
                     }
                 }
-                return (IntPtr)0;
+                return IntPtr.Zero;
             }
-            return new IntPtr( 0 );
+            return IntPtr.Zero;
         }
         /// <summary>
         /// Mapping names are the Excel window's thread id plus a per-kind extension, for example
