@@ -178,7 +178,7 @@ namespace ZALTANIA
             arSheetNames.Clear();
             try
             {
-                bool bExcelProcessExits = false;
+                bool bExcelProcessExists = false;
                 //あるかどうか確認
                 foreach (System.Diagnostics.Process proc in System.Diagnostics.Process.GetProcesses())
                 {
@@ -187,12 +187,12 @@ namespace ZALTANIA
                     // attempted.
                     if (proc.ProcessName.ToString() == "EXCEL")
                     {
-                        bExcelProcessExits = true;
+                        bExcelProcessExists = true;
                         break;
                     }
                 }
                 //あったら
-                if (bExcelProcessExits)
+                if (bExcelProcessExists)
                 {
                     Excel.Application Xapp = null;
                     try
@@ -243,18 +243,18 @@ namespace ZALTANIA
         {
             try
             {
-                bool bExcelProcessExits = false;
+                bool bExcelProcessExists = false;
                 //あるかどうか確認
                 foreach (System.Diagnostics.Process proc in System.Diagnostics.Process.GetProcesses())
                 {
                     if (proc.ProcessName.ToString() == "EXCEL")
                     {
-                        bExcelProcessExits = true;
+                        bExcelProcessExists = true;
                         break;
                     }
                 }
                 //あったら
-                if (bExcelProcessExits)
+                if (bExcelProcessExists)
                 {
                     Excel.Application Xapp = null;
                     try

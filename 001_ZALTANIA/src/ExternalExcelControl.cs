@@ -403,66 +403,66 @@ namespace ZALTANIA
                     enLinestyle = Excel.XlLineStyle.xlSlantDashDot;
                 }
 
-                //Weitht
-                Excel.XlBorderWeight enWeitht = Excel.XlBorderWeight.xlMedium;
+                //Weight
+                Excel.XlBorderWeight enWeight = Excel.XlBorderWeight.xlMedium;
                 
                 if (nWeight == (int)EN_XL_BORDER_LINE_WEIGHT.EN_XL_BORDER_LINE_WEIGHT_Medium)
                 {
-                    enWeitht = Excel.XlBorderWeight.xlMedium;
+                    enWeight = Excel.XlBorderWeight.xlMedium;
                 }
                 else if (nWeight == (int)EN_XL_BORDER_LINE_WEIGHT.EN_XL_BORDER_LINE_WEIGHT_Hairline)
                 {
-                    enWeitht = Excel.XlBorderWeight.xlHairline;
+                    enWeight = Excel.XlBorderWeight.xlHairline;
                 }
                 else if (nWeight == (int)EN_XL_BORDER_LINE_WEIGHT.EN_XL_BORDER_LINE_WEIGHT_Thick)
                 {
-                    enWeitht = Excel.XlBorderWeight.xlThick;
+                    enWeight = Excel.XlBorderWeight.xlThick;
                 }
                 else if (nWeight == (int)EN_XL_BORDER_LINE_WEIGHT.EN_XL_BORDER_LINE_WEIGHT_Thin)
                 {
-                    enWeitht = Excel.XlBorderWeight.xlThin;
+                    enWeight = Excel.XlBorderWeight.xlThin;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_LEFT) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlEdgeLeft].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlEdgeLeft].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlEdgeLeft].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlEdgeLeft].Weight = enWeight;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_TOP) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlEdgeTop].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlEdgeTop].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlEdgeTop].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlEdgeTop].Weight = enWeight;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_RIGHT) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlEdgeRight].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlEdgeRight].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlEdgeRight].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlEdgeRight].Weight = enWeight;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_BOTTOM) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlEdgeBottom].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlEdgeBottom].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlEdgeBottom].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlEdgeBottom].Weight = enWeight;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_INSIDE_VER) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlInsideVertical].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlInsideVertical].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlInsideVertical].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlInsideVertical].Weight = enWeight;
                 }
 
                 if ((nType & EXCEL_BORDER_INDEX_INSIDE_HOR) > 0)
                 {
                     range.Borders[Excel.XlBordersIndex.xlInsideHorizontal].LineStyle = enLinestyle;
                     range.Borders[Excel.XlBordersIndex.xlInsideHorizontal].Color = color;
-                    range.Borders[Excel.XlBordersIndex.xlInsideHorizontal].Weight = enWeitht;
+                    range.Borders[Excel.XlBordersIndex.xlInsideHorizontal].Weight = enWeight;
                 }
             }
         }
