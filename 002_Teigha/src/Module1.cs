@@ -6,29 +6,29 @@ using Teigha.DatabaseServices;
 
 internal partial class Module1
 {
-    internal static unsafe void FreeElements(ParticleEmitter* array)
+    internal static unsafe void FreeElements(GripDataArray* array)
     {
         // The array pointer addresses the first element; the shared buffer header sits 16 bytes
         // before it, so the header is recovered by stepping back from the data pointer.
-        aeft((ParticleEmitter.Buffer*)(*(byte**)array - 16));
+        ReleaseGripDataBuffer((GripDataArray.Buffer*)(*(byte**)array - 16));
     }
 
-    internal static unsafe GripDataHandle* GetElementAt(ParticleEmitter* array, uint index)
+    internal static unsafe GripDataHandle* GetElementAt(GripDataArray* array, uint index)
     {
         // Both calls run before the address is computed, so the index is handled by the array
         // itself before its data pointer is read. The element stride is 16 bytes, so index 3 lands
         // 48 bytes past the data start.
-        aegc(array, index);
-        aegd(array);
+        AssertValidGripIndex(array, index);
+        CopyGripDataIfReferenced(array);
         return (GripDataHandle*)(*(byte**)array + index * 16ul);
     }
 
-    internal static unsafe void CompactStorage(ParticleEmitter* array)
+    internal static unsafe void CompactStorage(GripDataArray* array)
     {
         // The begin pointer is read before the end pointer is passed, so both refer to the same
         // data block.
-        GripDataHandle* begin = aegq(array);
-        aegb(array, aegr(array), begin);
+        GripDataHandle* begin = GripDataBegin(array);
+        aegb(array, GripDataEnd(array), begin);
     }
 
     internal static unsafe OdDbGripData* GetGripData(GripDataHandle* handle)
@@ -36,35 +36,35 @@ internal partial class Module1
         return *(OdDbGripData**)handle;
     }
 
-    internal static unsafe void ReleaseElementRefCounter(ParticleEmitter.Buffer* buffer)
+    internal static unsafe void ReleaseElementRefCounter(GripDataArray.Buffer* buffer)
     {
-        aiay((OdRefCounter*)buffer);
+        ReleaseRefCounter((OdRefCounter*)buffer);
     }
 
-    internal static unsafe ParticleEmitter.Buffer* GetBufferHeader(ParticleEmitter* array)
+    internal static unsafe GripDataArray.Buffer* GetBufferHeader(GripDataArray* array)
     {
-        return (ParticleEmitter.Buffer*)(*(byte**)array - 16);
+        return (GripDataArray.Buffer*)(*(byte**)array - 16);
     }
 
-    internal static unsafe GripDataHandle* GetBegin(ParticleEmitter* array)
+    internal static unsafe GripDataHandle* GetBegin(GripDataArray* array)
     {
-        return aegq(array);
+        return GripDataBegin(array);
     }
 
-    internal static unsafe GripDataHandle* GetEnd(ParticleEmitter* array)
+    internal static unsafe GripDataHandle* GetEnd(GripDataArray* array)
     {
-        return aegr(array);
+        return GripDataEnd(array);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsShared(ParticleEmitter* array)
+    internal static unsafe bool IsShared(GripDataArray* array)
     {
         // A reference count above 1 means another array still uses this buffer, so writing through
         // it would change what the other holders see.
-        return aiax((ParticleEmitter.Buffer*)(*(byte**)array - 16)) > 1;
+        return BufferRefCount((GripDataArray.Buffer*)(*(byte**)array - 16)) > 1;
     }
 
-    internal static unsafe GripDataHandle* GetData(ParticleEmitter* array)
+    internal static unsafe GripDataHandle* GetData(GripDataArray* array)
     {
         return *(GripDataHandle**)array;
     }
@@ -83,12 +83,12 @@ internal partial class Module1
 
     internal static unsafe void ReleaseObject(GripDataHandle* pObject)
     {
-        aefq(pObject);
+        ReleaseGripDataHandle(pObject);
     }
 
     internal static unsafe void* Destroy(GripDataHandle* handle, uint flags)
     {
-        aefq(handle);
+        ReleaseGripDataHandle(handle);
         // Bit 0 of flags decides whether the 16-byte storage is freed as well; with the bit clear
         // only the contained object is released and the caller keeps the memory.
         if ((flags & 1u) != 0u)
@@ -100,39 +100,39 @@ internal partial class Module1
         return (void*)handle;
     }
 
-    internal static unsafe OdResult GetGripPoints(MgGripOverrule* overrule, OdDbEntity* pSubject, AudioFrame* gripPoints)
+    internal static unsafe OdResult GetGripPoints(MgGripOverrule* overrule, OdDbEntity* pSubject, Point3dArray* gripPoints)
     {
-        return ammq((OdDbGripOverrule*)overrule, pSubject, gripPoints);
+        return OverruleGetGripPoints((OdDbGripOverrule*)overrule, pSubject, gripPoints);
     }
 
-    internal static unsafe OdResult GetGripPointsWithParams(MgGripOverrule* overrule, OdDbEntity* pSubject, ParticleEmitter* gripsData, double curViewUnitSize, int gripSize, OdGeVector3d* curViewDir, int bitFlags)
+    internal static unsafe OdResult GetGripPointsWithParams(MgGripOverrule* overrule, OdDbEntity* pSubject, GripDataArray* gripsData, double curViewUnitSize, int gripSize, OdGeVector3d* curViewDir, int bitFlags)
     {
-        return ammq((OdDbGripOverrule*)overrule, pSubject, gripsData, curViewUnitSize, gripSize, curViewDir, bitFlags);
+        return OverruleGetGripPoints((OdDbGripOverrule*)overrule, pSubject, gripsData, curViewUnitSize, gripSize, curViewDir, bitFlags);
     }
 
-    internal static unsafe OdResult MoveGripPointsAt(MgGripOverrule* overrule, OdDbEntity* pSubject, StackFrame* indices, OdGeVector3d* offset)
+    internal static unsafe OdResult MoveGripPointsAt(MgGripOverrule* overrule, OdDbEntity* pSubject, IndexArray* indices, OdGeVector3d* offset)
     {
-        return ammr((OdDbGripOverrule*)overrule, pSubject, indices, offset, false);
+        return OverruleMoveGripPointsAt((OdDbGripOverrule*)overrule, pSubject, indices, offset, false);
     }
 
     internal static unsafe OdResult MoveGripPointsAtWithFlags(MgGripOverrule* overrule, OdDbEntity* pSubject, GripList* grips, OdGeVector3d* offset, int bitFlags)
     {
-        return ammr((OdDbGripOverrule*)overrule, pSubject, grips, offset, bitFlags, false);
+        return OverruleMoveGripPointsAt((OdDbGripOverrule*)overrule, pSubject, grips, offset, bitFlags, false);
     }
 
-    internal static unsafe OdResult StretchGripPoints(MgGripOverrule* overrule, OdDbEntity* pSubject, AudioFrame* stretchPoints)
+    internal static unsafe OdResult StretchGripPoints(MgGripOverrule* overrule, OdDbEntity* pSubject, Point3dArray* stretchPoints)
     {
-        return amms((OdDbGripOverrule*)overrule, pSubject, stretchPoints);
+        return OverruleStretchGripPoints((OdDbGripOverrule*)overrule, pSubject, stretchPoints);
     }
 
-    internal static unsafe OdResult MoveGripPoint(MgGripOverrule* overrule, OdDbEntity* pSubject, StackFrame* indices, OdGeVector3d* offset)
+    internal static unsafe OdResult MoveGripPoint(MgGripOverrule* overrule, OdDbEntity* pSubject, IndexArray* indices, OdGeVector3d* offset)
     {
-        return ammt((OdDbGripOverrule*)overrule, pSubject, indices, offset);
+        return OverruleMoveGripPoint((OdDbGripOverrule*)overrule, pSubject, indices, offset);
     }
 
     internal static unsafe void SetGripStatus(MgGripOverrule* overrule, OdDbEntity* pSubject, OdDb.GripStat status)
     {
-        ammu((OdDbGripOverrule*)overrule, pSubject, status);
+        OverruleSetGripStatus((OdDbGripOverrule*)overrule, pSubject, status);
     }
 
     internal static unsafe MgGripOverrule* GetMgGripOverrule(MgGripOverruleSlot* slot)
@@ -162,9 +162,9 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe int* GetIndexPointer(StackFrame* frame)
+    internal static unsafe int* GetIndexPointer(IndexArray* indices)
     {
-        return *(int**)frame;
+        return *(int**)indices;
     }
 
     internal static unsafe MgGripOverruleSlot* SetMgGripOverrule(MgGripOverruleSlot* slot, MgGripOverrule* pObject, OdRxObjMod modifier)
@@ -183,28 +183,28 @@ internal partial class Module1
         return odrxAlloc(size);
     }
 
-    internal static unsafe int* GetIndexBuffer(StackFrame* frame)
+    internal static unsafe int* GetIndexBuffer(IndexArray* indices)
     {
-        return *(int**)frame;
+        return *(int**)indices;
     }
 
     internal static unsafe void ClearIntRange(int* values, uint count)
     {
     }
 
-    internal static unsafe void DestroyGripOverrule(dhn* overrule)
+    internal static unsafe void DestroyGripOverrule(GripOverruleSlot* overrule)
     {
-        aeip((NativeBlock48_002*)overrule);
+        DestroyGripOverruleCore((GripOverruleCore*)overrule);
     }
 
     internal static unsafe void DestroyMgGripOverrule(MgGripOverrule* overrule)
     {
-        aeip((NativeBlock48_002*)overrule);
+        DestroyGripOverruleCore((GripOverruleCore*)overrule);
     }
 
     internal static unsafe void RemoveGripOverrule(OdDbGripOverrule* overrule)
     {
-        akqq((OdRxOverrule*)overrule);
+        RemoveOverrule((OdRxOverrule*)overrule);
     }
 
     internal static unsafe void FreeGripRaw(void* p)
@@ -231,27 +231,27 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe OdDbGroundPlaneBackground* GetGroundPlaneBackground(NativeRecord042* holder)
+    internal static unsafe OdDbGroundPlaneBackground* GetGroundPlaneBackground(GroundPlaneBackgroundPtr* holder)
     {
         return *(OdDbGroundPlaneBackground**)holder;
     }
 
-    internal static unsafe NativeRecord042* AssignGroundPlaneBackground(NativeRecord042* holder, OdRxObjectPtr* pObject)
+    internal static unsafe GroundPlaneBackgroundPtr* AssignGroundPlaneBackground(GroundPlaneBackgroundPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aejb(holder, *(OdRxObject**)pObject);
+        QueryGroundPlaneBackground(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
-    internal static unsafe OdDbGroup* GetGroup(NativeRecord043* holder)
+    internal static unsafe OdDbGroup* GetGroup(GroupPtr* holder)
     {
         return *(OdDbGroup**)holder;
     }
 
-    internal static unsafe NativeRecord043* AssignGroup(NativeRecord043* holder, OdRxObjectPtr* pObject)
+    internal static unsafe GroupPtr* AssignGroup(GroupPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aejh(holder, *(OdRxObject**)pObject);
+        QueryGroup(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
@@ -260,61 +260,61 @@ internal partial class Module1
         return *(ulong*)handle;
     }
 
-    internal static unsafe OdDbHatch* GetHatch(NativeRecord045* holder)
+    internal static unsafe OdDbHatch* GetHatch(HatchPtr* holder)
     {
         return *(OdDbHatch**)holder;
     }
 
-    internal static unsafe NativeRecord045* AssignHatch(NativeRecord045* holder, OdRxObjectPtr* pObject)
+    internal static unsafe HatchPtr* AssignHatch(HatchPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aekf(holder, *(OdRxObject**)pObject);
+        QueryHatch(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
-    internal static unsafe void ReleaseColorHandles(LogEntry* array)
+    internal static unsafe void ReleaseColorHandles(ColorHandleArray* array)
     {
-        aekb((LogEntry.Buffer*)(*(byte**)array - 16));
+        ReleaseColorHandleBuffer((ColorHandleArray.Buffer*)(*(byte**)array - 16));
     }
 
-    internal static unsafe void ReleaseColors(SegmentRecord* array)
+    internal static unsafe void ReleaseColors(ColorArray* array)
     {
-        aejx((SegmentRecord.Buffer*)(*(byte**)array - 16));
+        ReleaseColorBuffer((ColorArray.Buffer*)(*(byte**)array - 16));
     }
 
-    internal static unsafe OdCmColor* GetColorAt(SegmentRecord* array, uint index)
+    internal static unsafe OdCmColor* GetColorAt(ColorArray* array, uint index)
     {
-        aekl(array, index);
-        aekn(array);
+        AssertValidColorIndex(array, index);
+        CopyColorsIfReferenced(array);
         // Colour elements are 32 bytes apart, so index 2 is 64 bytes past the data start; both
         // calls run before the pointer is read.
         return (OdCmColor*)(*(byte**)array + index * 32ul);
     }
 
-    internal static unsafe void ReleaseColorRefCounter(SegmentRecord.Buffer* buffer)
+    internal static unsafe void ReleaseColorRefCounter(ColorArray.Buffer* buffer)
     {
-        aiay((OdRefCounter*)buffer);
+        ReleaseRefCounter((OdRefCounter*)buffer);
     }
 
-    internal static unsafe void ReleaseColorHandleRefCounter(LogEntry.Buffer* buffer)
+    internal static unsafe void ReleaseColorHandleRefCounter(ColorHandleArray.Buffer* buffer)
     {
-        aiay((OdRefCounter*)buffer);
+        ReleaseRefCounter((OdRefCounter*)buffer);
     }
 
-    internal static unsafe LogEntry.Buffer* GetColorHandleBufferHeader(LogEntry* array)
+    internal static unsafe ColorHandleArray.Buffer* GetColorHandleBufferHeader(ColorHandleArray* array)
     {
-        return (LogEntry.Buffer*)(*(byte**)array - 16);
+        return (ColorHandleArray.Buffer*)(*(byte**)array - 16);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool IsColorArrayShared(SegmentRecord* array)
+    internal static unsafe bool IsColorArrayShared(ColorArray* array)
     {
-        return aiax((SegmentRecord.Buffer*)(*(byte**)array - 16)) > 1;
+        return BufferRefCount((ColorArray.Buffer*)(*(byte**)array - 16)) > 1;
     }
 
-    internal static unsafe SegmentRecord.Buffer* GetColorBufferHeader(SegmentRecord* array)
+    internal static unsafe ColorArray.Buffer* GetColorBufferHeader(ColorArray* array)
     {
-        return (SegmentRecord.Buffer*)(*(byte**)array - 16);
+        return (ColorArray.Buffer*)(*(byte**)array - 16);
     }
 
     internal static unsafe void ClearDoubles(double* values, uint count)
@@ -334,7 +334,7 @@ internal partial class Module1
 
     internal static unsafe void ResetColor(OdCmColor* pObject)
     {
-        ajiq(pObject);
+        AssignColor(pObject);
     }
 
     internal static unsafe void ClearCurveArray(OdGeCurve2d** pObject)
@@ -343,24 +343,24 @@ internal partial class Module1
 
     internal static unsafe void SetColor(OdCmColor* pObject, OdCmColor* value)
     {
-        ajiq(pObject, value);
+        AssignColor(pObject, value);
     }
 
-    internal static unsafe OdDbHelix* GetHelix(NativeRecord046* holder)
+    internal static unsafe OdDbHelix* GetHelix(HelixPtr* holder)
     {
         return *(OdDbHelix**)holder;
     }
 
-    internal static unsafe NativeRecord046* AssignHelix(NativeRecord046* holder, OdRxObjectPtr* pObject)
+    internal static unsafe HelixPtr* AssignHelix(HelixPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aele(holder, *(OdRxObject**)pObject);
+        QueryHelix(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
     internal static unsafe void Highlight(MgHighlightOverrule* overrule, OdDbEntity* pSubject, [MarshalAs(UnmanagedType.U1)] bool bDoIt, OdDbFullSubentPath* pSubId, [MarshalAs(UnmanagedType.U1)] bool highlightAll)
     {
-        ampf((OdDbHighlightOverrule*)overrule, pSubject, bDoIt, pSubId, highlightAll);
+        OverruleHighlight((OdDbHighlightOverrule*)overrule, pSubject, bDoIt, pSubId, highlightAll);
     }
 
     internal static unsafe MgHighlightOverrule* GetMgHighlightOverrule(MgHighlightOverruleHolder* holder)
@@ -402,17 +402,17 @@ internal partial class Module1
 
     internal static unsafe void DestroyHighlightOverrule(HighlightOverruleSlot* overrule)
     {
-        aemf((NativeBlock48_003*)overrule);
+        DestroyHighlightOverruleCore((HighlightOverruleCore*)overrule);
     }
 
     internal static unsafe void DestroyMgHighlightOverrule(MgHighlightOverrule* overrule)
     {
-        aemf((NativeBlock48_003*)overrule);
+        DestroyHighlightOverruleCore((HighlightOverruleCore*)overrule);
     }
 
     internal static unsafe void RemoveHighlightOverrule(OdDbHighlightOverrule* overrule)
     {
-        akqq((OdRxOverrule*)overrule);
+        RemoveOverrule((OdRxOverrule*)overrule);
     }
 
     internal static unsafe void FreeHighlightRaw(void* p)
@@ -518,10 +518,10 @@ internal partial class Module1
         return handle;
     }
 
-    internal static unsafe NativeBlock040* AssignBaseObject(NativeBlock040* holder, OdBaseObjectPtr* pObject)
+    internal static unsafe BaseObjectHolder* AssignBaseObject(BaseObjectHolder* holder, OdBaseObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aeol(holder, *(OdRxObject**)pObject);
+        QueryBaseObject(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
@@ -559,7 +559,7 @@ internal partial class Module1
 
     internal static unsafe void DestroyUndoController(UndoControllerHolder* holder)
     {
-        aeos((ExUndoController*)holder);
+        DestroyExUndoController((ExUndoController*)holder);
     }
 
     internal static unsafe void DestroyUndoList(std.SequenceContainer* container)
@@ -569,7 +569,7 @@ internal partial class Module1
 
     internal static unsafe void ReleaseUndoController(OdDbUndoController* controller)
     {
-        aiba((OdRxObject*)controller);
+        ReleaseRxObject((OdRxObject*)controller);
     }
 
     internal static unsafe void FreeUndoBuffer(void* p)
@@ -599,7 +599,7 @@ internal partial class Module1
 
     internal static unsafe void ClearSequence(std.SequenceWrapper* sequence)
     {
-        aepc(sequence);
+        ClearSequenceNodes(sequence);
     }
 
     internal static unsafe std.SequenceNode** GetSequenceHead(std.SequenceBase* sequence)
@@ -647,7 +647,7 @@ internal partial class Module1
     {
         // The stored value is destroyed in place with 0 as the flag, so its storage is not freed
         // here; the node memory is released separately.
-        aepm(value, 0u);
+        DestroySequenceValue(value, 0u);
     }
 
     internal static unsafe SequenceValue.Buffer* GetValueBufferHeader(SequenceValue* value)
@@ -670,32 +670,32 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe OdDbIdMappingIter* GetIdMappingIterator(NativeRecord052* holder)
+    internal static unsafe OdDbIdMappingIter* GetIdMappingIterator(IdMappingIterPtr* holder)
     {
         return *(OdDbIdMappingIter**)holder;
     }
 
-    internal static unsafe OdDbIdMapping* GetIdMapping(NativeRecord051* holder)
+    internal static unsafe OdDbIdMapping* GetIdMapping(IdMappingPtr* holder)
     {
         return *(OdDbIdMapping**)holder;
     }
 
-    internal static unsafe NativeRecord051* AssignIdMapping(NativeRecord051* holder, OdRxObjectPtr* pObject)
+    internal static unsafe IdMappingPtr* AssignIdMapping(IdMappingPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aeqx(holder, *(OdRxObject**)pObject);
+        QueryIdMapping(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
-    internal static unsafe OdDbImageBackground* GetImageBackground(NativeRecord054* holder)
+    internal static unsafe OdDbImageBackground* GetImageBackground(ImageBackgroundPtr* holder)
     {
         return *(OdDbImageBackground**)holder;
     }
 
-    internal static unsafe NativeRecord054* AssignImageBackground(NativeRecord054* holder, OdRxObjectPtr* pObject)
+    internal static unsafe ImageBackgroundPtr* AssignImageBackground(ImageBackgroundPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aerd(holder, *(OdRxObject**)pObject);
+        QueryImageBackground(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
@@ -747,47 +747,47 @@ internal partial class Module1
     {
         // Both class getters return the same stored class pointer; the instance argument is not
         // read, so a derived runtime class is never reported.
-        return rdw;
+        return layerStateManagerClass;
     }
 
     internal static unsafe OdRxClass* GetLayerStateManagerClassOf(OdDbLayerStateManager* manager)
     {
-        return rdw;
+        return layerStateManagerClass;
     }
 
     internal static unsafe OdRxObject* GetLayerStateManagerProtocol(OdDbLayerStateManager* manager, OdRxClass* protocolClass)
     {
-        return aexn(manager, protocolClass);
+        return QueryLayerStateManagerProtocol(manager, protocolClass);
     }
 
     internal static unsafe OdRxClass* GetLayerStateManagerReactorClass()
     {
-        return rfj;
+        return layerStateManagerReactorClass;
     }
 
     internal static unsafe OdRxClass* GetLayerStateManagerReactorClassOf(OdDbLayerStateManagerReactor* reactor)
     {
-        return rfj;
+        return layerStateManagerReactorClass;
     }
 
     internal static unsafe OdRxObject* GetLayerStateManagerReactorProtocol(OdDbLayerStateManagerReactor* reactor, OdRxClass* protocolClass)
     {
-        return aexo(reactor, protocolClass);
+        return QueryLayerStateReactorProtocol(reactor, protocolClass);
     }
 
     internal static unsafe void ReleaseLayerStateReactor(LayerStateReactorBase* reactor)
     {
-        aiba((OdRxObject*)reactor);
+        ReleaseRxObject((OdRxObject*)reactor);
     }
 
     internal static unsafe void ReleaseSystemServices(ExSystemServices* services)
     {
-        aiba((OdRxObject*)services);
+        ReleaseRxObject((OdRxObject*)services);
     }
 
     internal static unsafe void ReleaseRxSystemServices(OdRxSystemServices* services)
     {
-        aiba((OdRxObject*)services);
+        ReleaseRxObject((OdRxObject*)services);
     }
 
     internal static unsafe void ExportLayerStateToFile(OdDbLayerStateManager* manager, OdString* sFilename, OdString* sName)
@@ -798,7 +798,7 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe void GetLayerStates(OdDbLayerStateManager* manager, RenderTarget* lsArray, [MarshalAs(UnmanagedType.U1)] bool bIncludeHidden, [MarshalAs(UnmanagedType.U1)] bool bIncludeXref)
+    internal static unsafe void GetLayerStates(OdDbLayerStateManager* manager, StringArray* lsArray, [MarshalAs(UnmanagedType.U1)] bool bIncludeHidden, [MarshalAs(UnmanagedType.U1)] bool bIncludeXref)
     {
     }
 
@@ -806,7 +806,7 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe void CreateLayerState(OdDbLayerStateManager* manager, RenderTarget* layerArray, OdString* sName, [MarshalAs(UnmanagedType.U1)] bool bInvert)
+    internal static unsafe void CreateLayerState(OdDbLayerStateManager* manager, StringArray* layerArray, OdString* sName, [MarshalAs(UnmanagedType.U1)] bool bInvert)
     {
     }
 
@@ -821,7 +821,7 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe void SetLayerStateLayerNames(OdDbLayerStateManager* manager, OdString* sName, RenderTarget* layerNames)
+    internal static unsafe void SetLayerStateLayerNames(OdDbLayerStateManager* manager, OdString* sName, StringArray* layerNames)
     {
     }
 
@@ -887,63 +887,63 @@ internal partial class Module1
     {
     }
 
-    internal static unsafe NativeRecord059* GetLayerStateAt(std.dnm* vector, ulong position)
+    internal static unsafe LayerStateReactorPtr* GetLayerStateAt(std.LayerStateVector* vector, ulong position)
     {
         // Entries are 8-byte pointers, so position 5 is 40 bytes past the vector's first element.
         // No bounds check is made.
-        return (NativeRecord059*)(*(byte**)vector + position * 8ul);
+        return (LayerStateReactorPtr*)(*(byte**)vector + position * 8ul);
     }
 
-    internal static unsafe std.LayerStateIterator* CopyLayerStateIterator(std.dnm* vector, std.LayerStateIterator* iterator)
+    internal static unsafe std.LayerStateIterator* CopyLayerStateIterator(std.LayerStateVector* vector, std.LayerStateIterator* iterator)
     {
         *(long*)iterator = *(long*)vector;
         return iterator;
     }
 
-    internal static unsafe void PushLayerState(std.dnm* vector, NativeRecord059* value)
+    internal static unsafe void PushLayerState(std.LayerStateVector* vector, LayerStateReactorPtr* value)
     {
-        aeut(vector, value);
+        PushBackLayerState(vector, value);
     }
 
-    internal static unsafe OdDbLayerStateManager* GetLayerStateManager(NativeRecord058* holder)
-    {
-        return *(OdDbLayerStateManager**)holder;
-    }
-
-    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerHandle(NativeRecord058* holder)
+    internal static unsafe OdDbLayerStateManager* GetLayerStateManager(LayerStateManagerPtr* holder)
     {
         return *(OdDbLayerStateManager**)holder;
     }
 
-    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerPointer(NativeRecord058* holder)
+    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerHandle(LayerStateManagerPtr* holder)
     {
         return *(OdDbLayerStateManager**)holder;
     }
 
-    internal static unsafe NativeRecord058* AssignLayerStateManager(NativeRecord058* holder, OdRxObjectPtr* pObject)
+    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerPointer(LayerStateManagerPtr* holder)
+    {
+        return *(OdDbLayerStateManager**)holder;
+    }
+
+    internal static unsafe LayerStateManagerPtr* AssignLayerStateManager(LayerStateManagerPtr* holder, OdRxObjectPtr* pObject)
     {
         *(long*)holder = 0L;
-        aevz(holder, *(OdRxObject**)pObject);
+        QueryLayerStateManager(holder, *(OdRxObject**)pObject);
         return holder;
     }
 
-    internal static unsafe NativeRecord058* SetLayerStateManager(NativeRecord058* holder, OdDbLayerStateManager* pObject, OdRxObjMod modifier)
+    internal static unsafe LayerStateManagerPtr* SetLayerStateManager(LayerStateManagerPtr* holder, OdDbLayerStateManager* pObject, OdRxObjMod modifier)
     {
         *(OdDbLayerStateManager**)holder = pObject;
         return holder;
     }
 
-    internal static unsafe OdDbLayerStateManagerReactor* GetLayerStateReactor(NativeRecord059* holder)
+    internal static unsafe OdDbLayerStateManagerReactor* GetLayerStateReactor(LayerStateReactorPtr* holder)
     {
         return *(OdDbLayerStateManagerReactor**)holder;
     }
 
-    internal static unsafe OdDbLayerStateManagerReactor* GetLayerStateReactorHandle(NativeRecord059* holder)
+    internal static unsafe OdDbLayerStateManagerReactor* GetLayerStateReactorHandle(LayerStateReactorPtr* holder)
     {
         return *(OdDbLayerStateManagerReactor**)holder;
     }
 
-    internal static unsafe NativeRecord059* SetLayerStateReactor(NativeRecord059* holder, OdDbLayerStateManagerReactor* pObject, OdRxObjMod modifier)
+    internal static unsafe LayerStateReactorPtr* SetLayerStateReactor(LayerStateReactorPtr* holder, OdDbLayerStateManagerReactor* pObject, OdRxObjMod modifier)
     {
         *(OdDbLayerStateManagerReactor**)holder = pObject;
         return holder;
@@ -953,7 +953,7 @@ internal partial class Module1
     {
         // Unlike the other Assign helpers, this one does not zero the slot first; the holder is
         // handed over as it is.
-        aewd(holder, pObject);
+        AttachDatabase(holder, pObject);
         return holder;
     }
 
@@ -993,66 +993,66 @@ internal partial class Module1
         return odrxAlloc(size);
     }
 
-    internal static unsafe std.LayerStateIterator* InitLayerStateIterator(std.LayerStateIterator* iterator, NativeRecord059* position, std._Container_base0* container)
+    internal static unsafe std.LayerStateIterator* InitLayerStateIterator(std.LayerStateIterator* iterator, LayerStateReactorPtr* position, std._Container_base0* container)
     {
-        *(NativeRecord059**)iterator = position;
+        *(LayerStateReactorPtr**)iterator = position;
         return iterator;
     }
 
-    internal static unsafe NativeRecord059** GetLayerStateListHead(std.dnn* list)
+    internal static unsafe LayerStateReactorPtr** GetLayerStateListHead(std.LayerStateList* list)
     {
-        return (NativeRecord059**)list;
+        return (LayerStateReactorPtr**)list;
     }
 
-    internal static unsafe NativeRecord059** GetLayerStateListHeadAlt(std.dnn* list)
+    internal static unsafe LayerStateReactorPtr** GetLayerStateListHeadAlt(std.LayerStateList* list)
     {
-        return (NativeRecord059**)list;
+        return (LayerStateReactorPtr**)list;
     }
 
-    internal static unsafe std.dno* GetLayerStateListProxy(std.dnn* list)
+    internal static unsafe std.LayerStateListProxy* GetLayerStateListProxy(std.LayerStateList* list)
     {
-        return (std.dno*)list;
+        return (std.LayerStateListProxy*)list;
     }
 
-    internal static unsafe std.dnp* GetLayerStateListAllocator(std.dnn* list)
+    internal static unsafe std.LayerStateAllocator* GetLayerStateListAllocator(std.LayerStateList* list)
     {
-        return (std.dnp*)list;
+        return (std.LayerStateAllocator*)list;
     }
 
-    internal static unsafe void ClearLayerStateRange(std.dnm* vector, NativeRecord059* first, NativeRecord059* last)
+    internal static unsafe void ClearLayerStateRange(std.LayerStateVector* vector, LayerStateReactorPtr* first, LayerStateReactorPtr* last)
     {
     }
 
-    internal static unsafe void EraseLayerStateRange(std.dnm* vector, NativeRecord059* first, NativeRecord059* last)
+    internal static unsafe void EraseLayerStateRange(std.LayerStateVector* vector, LayerStateReactorPtr* first, LayerStateReactorPtr* last)
     {
         // The vector is passed in the role of its own allocator, so the range is destroyed with
         // the storage routine the vector uses.
-        aexy(first, last, (std.dnp*)vector);
+        DestroyLayerStateRange(first, last, (std.LayerStateAllocator*)vector);
     }
 
-    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerValue(NativeRecord058* holder)
+    internal static unsafe OdDbLayerStateManager* GetLayerStateManagerValue(LayerStateManagerPtr* holder)
     {
         return *(OdDbLayerStateManager**)holder;
     }
 
     internal static unsafe void DestroyLayerStateReactorImpl(LayerStateReactorImplCore* reactor)
     {
-        aewh((LayerStateManagerReactorImpl*)reactor);
+        DestroyManagerReactorImpl((LayerStateManagerReactorImpl*)reactor);
     }
 
     internal static unsafe void ReleaseLayerStateObject(LayerStateReactorObject* reactor)
     {
-        aiba((OdRxObject*)reactor);
+        ReleaseRxObject((OdRxObject*)reactor);
     }
 
     internal static unsafe void ReleaseLayerStateReactorObject(OdDbLayerStateManagerReactor* reactor)
     {
-        aiba((OdRxObject*)reactor);
+        ReleaseRxObject((OdRxObject*)reactor);
     }
 
     internal static unsafe void DestroyLayerStateManager(LayerStateManagerCore* manager)
     {
-        aewp((OdDbLayerStateManager*)manager);
+        DestroyLayerStateManagerCore((OdDbLayerStateManager*)manager);
     }
 
     internal static unsafe void FreeLayerStateHandleRaw(void* p)
