@@ -204,7 +204,7 @@ namespace ZALTANIA
             }
             try
             {
-                Excel.Range rangeCell = externalWorkSheet.get_Range(externalWorkSheet.Cells[row, column], externalWorkSheet.Cells[row, column]) as Excel.Range;
+                Excel.Range rangeCell = externalWorkSheet.get_Range(externalWorkSheet.Cells[row, column], externalWorkSheet.Cells[row, column]);
                 return ReadValidValue(rangeCell);
             }
             catch
@@ -517,7 +517,7 @@ namespace ZALTANIA
             //! Save Left ,,Top
             //!
             //!----------------------------------------------------------------------
-            Excel.Range rangeCell = externalWorkSheet.get_Range(externalWorkSheet.Cells[row, col], externalWorkSheet.Cells[row, col]) as Excel.Range;
+            Excel.Range rangeCell = externalWorkSheet.get_Range(externalWorkSheet.Cells[row, col], externalWorkSheet.Cells[row, col]);
 
             if ( rangeCell == null)
             {
