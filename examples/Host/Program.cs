@@ -58,6 +58,14 @@ namespace Host
             int excel = ExcelControl.CreateExcel((int)frame, Environment.CurrentDirectory, "DALVITIX", Environment.CurrentDirectory, "us", true);
             Console.WriteLine("Excel window: " + excel);
             int embedded = ExcelControl.LoadDocument((int)frame, input, 0, false);
+            if (embedded == 0)
+            {
+                // A missing or locked workbook is not opened: there is nothing to write into.
+                Console.WriteLine("loaded: False");
+                ExcelControl.CloseControl((int)frame, false);
+                DestroyWindow(frame);
+                return 1;
+            }
             Console.WriteLine("loaded: " + (embedded != 0) + ", workbook " + control.GetMyWorkBook().Name);
 
             control.Write(1, 1, "Length", 1, 2, null);
